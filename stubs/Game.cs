@@ -35,7 +35,6 @@ public class Character : MonoBehaviour
     public enum Faction
     {
         Players,
-        AnimalsVeg,
         ForestMonsters
     }
 }
@@ -93,8 +92,7 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        TopLeft = 1
     }
 }
 

@@ -55,8 +55,6 @@ namespace UnityEngine
     {
         internal bool m_destroyed;
 
-        public string name;
-
         // As in the engine, a destroyed object compares equal to null.
         public static bool operator ==(Object x, Object y) => Alive(x) ? ReferenceEquals(x, y) : !Alive(y);
 
@@ -163,7 +161,6 @@ namespace UnityEngine
 
         public GameObject(string name)
         {
-            this.name = name;
             s_live.Add(this);
         }
 
@@ -190,7 +187,6 @@ namespace UnityEngine
         {
             Component component = (Component)System.Activator.CreateInstance(componentType, true);
             component.gameObject = this;
-            component.name = name;
             m_components.Add(component);
             if (activeSelf)
             {
