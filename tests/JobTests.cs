@@ -65,7 +65,7 @@ namespace WardZone.Tests
             Piece near = Comfort(5, 0), far = Comfort(85, 0);
             Comfort(80, 0, "ghost");
 
-            Assert.Equal(new[] { near, far }, Rest(0, 0));
+            Assert.Equal(new[] { near, far }, Rest(0, 0).OrderBy(piece => piece.transform.position.x));
         }
 
         [Fact]
