@@ -41,7 +41,7 @@ namespace CraftFromContainers
                 Vector3 position = container.transform.position;
                 if (Vector3.Distance(center, position) <= containerRange.Value && AllowContainerType(container)
                     && container.CheckAccess(Player.m_localPlayer.GetPlayerID()) && !container.IsInUse()
-                    && container.GetInventory() != null && container.GetComponentInParent<Piece>() != null
+                    && container.GetInventory() != null
                     && (!container.m_checkGuardStone || PrivateArea.CheckAccess(position, 0f, false, false)))
                 {
                     nearby.Add(container);
