@@ -2,11 +2,11 @@ using HarmonyLib;
 
 namespace WardZone
 {
-    /// Enabling or disabling a ward does the same to every ward of its chain; only the ward's
-    /// builder switches it.
+    /// Enabling or disabling a ward does the same to every ward of its chain that the player built
+    /// or is written into; only the ward's builder switches it.
     ///
     /// Writing oneself into a ward, or out of it, does the same in every ward of the chain.
-    /// As in the game, this happens on a disabled ward.
+    /// As in the game, this happens on a disabled ward, and only disabled wards take new players.
     [HarmonyPatch(typeof(PrivateArea), "Interact")]
     internal static class PrivateArea_Interact_Patch
     {
@@ -76,7 +76,7 @@ namespace WardZone
             foreach (Ward other in ward.Chain.Wards)
             {
                 if (ReferenceEquals(other, ward) || other.Area == null || WardApi.IsEnabled(other.Area) == enabled
-                    || !Claim(other))
+                    || !WardApi.HaveLocalAccess(other.Area) || !Claim(other))
                 {
                     continue;
                 }
@@ -102,7 +102,7 @@ namespace WardZone
             foreach (Ward other in ward.Chain.Wards)
             {
                 if (ReferenceEquals(other, ward) || other.Area == null || WardApi.IsPermitted(other.Area, id) == add
-                    || !Claim(other))
+                    || add && WardApi.IsEnabled(other.Area) || !Claim(other))
                 {
                     continue;
                 }

@@ -102,25 +102,33 @@ namespace WardZone.Tests
         public void TheBuilderSwitchingAWardSwitchesTheWholeChain()
         {
             PrivateArea first = Ward(0, 0), second = Ward(60, 0);
+            PlayAs(2, "Neighbour");
+            PrivateArea neighbours = Ward(-60, 0);
+            PlayAs(1, "Builder");
 
             Assert.True(first.Interact(Local, false, false));
             Assert.StartsWith("Ward (off)", second.GetHoverText());
-            Assert.Contains("[TopLeft] All wards of the chain are off: 2", Output.ToString());
+            Assert.StartsWith("Ward (on)", neighbours.GetHoverText());
+            Assert.Contains("[TopLeft] All wards of the chain are off: 3", Output.ToString());
         }
 
         [Fact]
         public void WritingOneselfIntoADisabledWardWritesIntoTheWholeChain()
         {
             PrivateArea first = Ward(0, 0), second = Ward(60, 0);
+            PlayAs(3, "Neighbour");
+            PrivateArea neighbours = Ward(-60, 0);
+            PlayAs(1, "Builder");
             first.Interact(Local, false, false);
             PlayAs(2, "Guest");
 
             first.Interact(Local, false, false);
             Assert.Contains("Permitted: Guest", second.GetHoverText());
+            Assert.DoesNotContain("Permitted", neighbours.GetHoverText());
             first.Interact(Local, false, false);
             Assert.DoesNotContain("Permitted", second.GetHoverText());
-            Assert.Contains("[TopLeft] Written into every ward of the chain: 2", Output.ToString());
-            Assert.Contains("[TopLeft] Removed from every ward of the chain: 2", Output.ToString());
+            Assert.Contains("[TopLeft] Written into every ward of the chain: 3", Output.ToString());
+            Assert.Contains("[TopLeft] Removed from every ward of the chain: 3", Output.ToString());
         }
 
         [Fact]
