@@ -180,7 +180,7 @@ namespace WardZone
             {
                 label[i] = -1;
             }
-            var stack = new Queue<int>();
+            var queue = new Queue<int>();
             for (int start = 0; start < wards.Count; start++)
             {
                 // Already labelled by an earlier fill.
@@ -191,10 +191,10 @@ namespace WardZone
                 var group = new List<Ward>();
                 // Labelling on enqueue, not on dequeue, keeps any ward from being queued twice.
                 label[start] = groups.Count;
-                stack.Enqueue(start);
-                while (stack.Count > 0)
+                queue.Enqueue(start);
+                while (queue.Count > 0)
                 {
-                    int i = stack.Dequeue();
+                    int i = queue.Dequeue();
                     group.Add(wards[i]);
                     // Scanning every ward for each dequeued one is quadratic in the ward count.
                     for (int j = 0; j < wards.Count; j++)
@@ -202,7 +202,7 @@ namespace WardZone
                         if (label[j] < 0 && wards[i].Touches(wards[j]))
                         {
                             label[j] = groups.Count;
-                            stack.Enqueue(j);
+                            queue.Enqueue(j);
                         }
                     }
                 }
