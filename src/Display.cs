@@ -167,8 +167,8 @@ namespace WardZone
             }
 
             int count = ward.Zone.Wards.Count;
-            string count2 = max > 0 ? count + " " + L("$q8wz_of") + " " + max : count + " " + Wards(count);
-            string line = "<color=#8fd3ff>" + L("$q8wz_zone") + ": " + count2
+            string size = max > 0 ? count + " " + L("$q8wz_of") + " " + max : count + " " + Wards(count);
+            string line = "<color=#8fd3ff>" + L("$q8wz_zone") + ": " + size
                 + " · " + L("$q8wz_coverage") + " ~" + Thousands(RoundArea(ward.Zone.AreaM2)) + " " + L("$q8wz_m2")
                 + "</color>";
 

@@ -112,9 +112,9 @@ namespace WardZone
 
         private static void AddLocalization()
         {
-            CustomLocalization l = LocalizationManager.Instance.GetLocalization();
+            CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
             string language = "English";
-            l.AddTranslation(ref language, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation(ref language, new System.Collections.Generic.Dictionary<string, string>
             {
                 { "q8wz_zone", "Ward zone" },
                 { "q8wz_of", "of" },
@@ -136,7 +136,7 @@ namespace WardZone
                 { "q8wz_chain_removed", "Removed from every ward of the chain: {0}" }
             });
             language = "Russian";
-            l.AddTranslation(ref language, new System.Collections.Generic.Dictionary<string, string>
+            localization.AddTranslation(ref language, new System.Collections.Generic.Dictionary<string, string>
             {
                 { "q8wz_zone", "Зона тотемов" },
                 { "q8wz_of", "из" },
