@@ -138,26 +138,26 @@ namespace WardZone
             }
             // Two meters per cell; a 10 m radius ward spans 20 m, giving 10 cells per axis and 100
             // cells to test.
-            int sizeX = Mathf.CeilToInt((maxX - minX) / 2f);
-            int sizeZ = Mathf.CeilToInt((maxZ - minZ) / 2f);
+            int sizeX = Mathf.CeilToInt((maxX - minX) / CellSize);
+            int sizeZ = Mathf.CeilToInt((maxZ - minZ) / CellSize);
             int cells = 0;
             for (int x = 0; x < sizeX; x++)
             {
-                float cellX = minX + (x + 0.5f) * 2f;
+                float cellX = minX + (x + 0.5f) * CellSize;
                 for (int z = 0; z < sizeZ; z++)
                 {
-                    if (Contains(new Vector3(cellX, 0f, minZ + (z + 0.5f) * 2f)))
+                    if (Contains(new Vector3(cellX, 0f, minZ + (z + 0.5f) * CellSize)))
                     {
                         cells++;
                     }
                 }
             }
-            // Each hit counts as one 2 m by 2 m cell, so 78 hits give 312 m2 against the true 314
+            // Each hit counts as one 2 m by 2 m cell, so 80 hits give 320 m2 against the true 314
             // m2 for a 10 m circle.
             return cells * CellSize * CellSize;
         }
 
         // Grid cell edge in meters.
-        const double CellSize = 2.0;
+        const float CellSize = 2f;
     }
 }
